@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace DradaRio;
+
+/// <summary>
+/// Data entries are written as top-level JSON fields beside event, match_id, round and map.
+/// </summary>
+public sealed record LiveEvent(
+    [property: JsonPropertyName("event")] string Event,
+    [property: JsonPropertyName("match_id")] int MatchId,
+    [property: JsonPropertyName("round")] int Round,
+    [property: JsonPropertyName("map")] string Map,
+    [property: JsonExtensionData] Dictionary<string, object?>? Data);
