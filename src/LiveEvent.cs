@@ -10,4 +10,10 @@ public sealed record LiveEvent(
     [property: JsonPropertyName("match_id")] int MatchId,
     [property: JsonPropertyName("round")] int Round,
     [property: JsonPropertyName("map")] string Map,
-    [property: JsonExtensionData] Dictionary<string, object?>? Data);
+    [property: JsonIgnore] Dictionary<string, object?>? Data)
+{
+    // System.Text.Json refuses extension data bound to a constructor parameter, so Data is
+    // written and read through this property instead.
+    [JsonExtensionData]
+    public Dictionary<string, object?>? ExtensionData { get => Data; init => Data = value; }
+}
