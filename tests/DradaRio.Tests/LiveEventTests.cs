@@ -172,4 +172,20 @@ public sealed class LiveEventTests
             ["round_started", "bomb_planted", "round_finished"],
             platform.Events.Select(kept => JsonDocument.Parse(kept.Body).RootElement.GetProperty("event").GetString()));
     }
+
+    [Fact]
+    public void TheJournalKeepsTheNewestTenThousandEvents()
+    {
+        using var host = new Host();
+        host.Platform.Dispose();
+        var plugin = Host.Load(host.Config());
+
+        for (var round = 1; round <= 10_002; round++)
+            plugin.FireEvent(new EventRoundStart());
+        plugin.Unload(false);
+
+        var journal = File.ReadAllLines(host.JournalPath);
+        Assert.Equal(10_000, journal.Length);
+        Assert.Contains("\"round\":3,", journal[0]);
+    }
 }
