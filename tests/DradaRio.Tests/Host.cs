@@ -45,6 +45,7 @@ internal sealed class Host : IDisposable
         MatchId = matchId,
         PluginKey = Key,
         AutoAssignment = autoAssignment,
+        AssignmentPollSeconds = 5,
         ApiUrl = $"http://127.0.0.1:{Platform.Port}/api/live/events"
     };
 
