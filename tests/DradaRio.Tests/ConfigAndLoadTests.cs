@@ -1,6 +1,3 @@
-using CounterStrikeSharp.API;
-using CounterStrikeSharp.API.Core;
-
 // The plugin and the host stand-in share static server state.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -51,15 +48,12 @@ public sealed class ConfigAndLoadTests
     [Fact]
     public void LoadRegistersTheTwelveGameEventHandlersAndOpensTheJournalUnderTheGameDirectory()
     {
-        Server.GameDirectory = Directory.CreateTempSubdirectory("dradario-").FullName;
-        var plugin = new DradaRioPlugin();
-        plugin.OnConfigParsed(new DradaRioConfig());
+        using var host = new Host();
 
-        plugin.Load(false);
+        var plugin = Host.Load(host.Config());
         plugin.Unload(false);
 
         Assert.Equal(12, plugin.RegisteredEvents.Count);
-        Assert.True(File.Exists(Path.Combine(Server.GameDirectory,
-            "addons", "counterstrikesharp", "data", "DradaRio", "server-0-events.jsonl")));
+        Assert.True(File.Exists(host.JournalPath));
     }
 }

@@ -86,5 +86,9 @@ internal sealed class Host : IDisposable
     /// </summary>
     public void WaitUntilSent() => WaitFor(() => File.ReadAllText(JournalPath).Length == 0);
 
-    public void Dispose() => Platform.Dispose();
+    public void Dispose()
+    {
+        Platform.Dispose();
+        Directory.Delete(Folder, true);
+    }
 }
