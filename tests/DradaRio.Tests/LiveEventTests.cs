@@ -1,6 +1,6 @@
 using System.Text.Json;
-using CounterStrikeSharp.API.Core;
 using CounterStrikeSharp.API;
+using CounterStrikeSharp.API.Core;
 using LivePlatform;
 
 namespace DradaRio.Tests;
