@@ -21,6 +21,8 @@ public sealed class AssignmentManager : IAsyncDisposable
     private readonly Task _worker;
     private readonly string? _originalHostname;
     private int _loadedMatchId;
+    // The assignment the last active poll published; null once it has ended.
+    private volatile AssignmentResponse? _currentAssignment;
 
     public AssignmentManager(
         DradaRioConfig config,
@@ -92,11 +94,16 @@ public sealed class AssignmentManager : IAsyncDisposable
         // before the hostname changes.
         if (assignment?.Active == true && assignment.MatchId > 0)
         {
+            _currentAssignment = assignment;
             _setAssignment(assignment);
             // ConVar and server command calls are deferred to the next world update and not run on
             // this polling thread.
             Server.NextWorldUpdate(() =>
             {
+                // An assignment that a later poll ended or replaced is neither shown nor loaded.
+                if (_currentAssignment != assignment)
+                    return;
+
                 // Truncated to at most 63 characters.
                 if (!string.IsNullOrWhiteSpace(assignment.DesiredHostname))
                     ConVar.Find("hostname")!.StringValue =
@@ -117,10 +124,12 @@ public sealed class AssignmentManager : IAsyncDisposable
             return;
         }
 
-        // Already unassigned: repeated inactive polls do nothing.
-        if (_loadedMatchId == 0)
+        // Already unassigned: repeated inactive polls do nothing. An assignment that was shown but
+        // never loaded still counts as assigned, so its end restores the hostname.
+        if (_loadedMatchId == 0 && _currentAssignment is null)
             return;
 
+        _currentAssignment = null;
         _setAssignment(null);
         _loadedMatchId = 0;
         RestoreHostname();
@@ -162,6 +171,9 @@ public sealed class AssignmentManager : IAsyncDisposable
         _cancellation.Cancel();
         try { await _worker; }
         catch (OperationCanceledException) { }
+        // A worker that failed, such as on a scheme HttpClient does not support, leaves the
+        // hostname and the client to be released here as well.
+        catch (Exception error) { _logger.LogError(error, "Brilalin assignment polling had stopped"); }
         RestoreHostname();
         _client.Dispose();
         _cancellation.Dispose();

@@ -24,7 +24,10 @@ public sealed class AssignmentTests
         // A repeated poll of the same match renames the server again but does not reload it.
         Assign(42, "Match 42, map 2", "http://127.0.0.1/match/42");
         Host.WaitFor(() => ConVar.Hostname.StringValue == "Match 42, map 2");
-        // A URL that would break out of the quoted console command is never loaded.
+        File.Delete(file);
+        Host.WaitFor(() => ConVar.Hostname.StringValue == "Original host");
+        // A URL that would break out of the quoted console command is never loaded; the end of
+        // that assignment still restores the server.
         Assign(43, "Match 43", "http://127.0.0.1/match/43\"; quit; \"");
         Host.WaitFor(() => ConVar.Hostname.StringValue == "Match 43");
         plugin.FireEvent(new EventRoundStart());
