@@ -207,9 +207,15 @@ public sealed class EventPublisher : IAsyncDisposable
             {
                 if (string.IsNullOrWhiteSpace(line))
                     continue;
-                // A malformed line stops loading; events read before it are kept, and the file
-                // stays as it is until the next compaction rewrites it.
-                var queuedEvent = JsonSerializer.Deserialize<DurableLiveEvent>(line);
+                // A malformed line, such as one cut short by a crash during an append, is skipped;
+                // the events before and after it are kept.
+                DurableLiveEvent? queuedEvent;
+                try { queuedEvent = JsonSerializer.Deserialize<DurableLiveEvent>(line); }
+                catch (JsonException error)
+                {
+                    _logger.LogWarning(error, "Brilalin skipped a malformed line in the durable event queue");
+                    continue;
+                }
                 if (queuedEvent is not null && seen.Add(queuedEvent.EventId))
                     loaded.Add(queuedEvent);
             }
