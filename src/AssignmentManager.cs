@@ -144,9 +144,9 @@ public sealed class AssignmentManager : IAsyncDisposable
         // An ApiUrl ending in "/events" resolves to its sibling path, e.g. ".../live/events" gives
         // ".../live/servers/7/assignment"; any other path falls back to "/api/live/" on the same
         // host.
-        var event_ = new Uri(_config.ApiUrl);
-        var liveBase = new Uri(event_,
-            event_.AbsolutePath.EndsWith("/events", StringComparison.OrdinalIgnoreCase) ? "./" : "/api/live/");
+        var apiUrl = new Uri(_config.ApiUrl);
+        var liveBase = new Uri(apiUrl,
+            apiUrl.AbsolutePath.EndsWith("/events", StringComparison.OrdinalIgnoreCase) ? "./" : "/api/live/");
         return new Uri(liveBase, $"servers/{_config.ServerId}/assignment").ToString();
     }
 
