@@ -59,7 +59,7 @@ public sealed class AssignmentManager : IAsyncDisposable
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, assignmentUrl);
                 request.Headers.Add("x-brilalin-key", _config.PluginKey);
-                request.Headers.Add("x-brilalin-plugin-version", "0.5.1");
+                request.Headers.Add("x-brilalin-plugin-version", DradaRioPlugin.CurrentVersion);
                 using var response = await _client.SendAsync(request, _cancellation.Token);
                 // A null body counts as no active assignment in Apply.
                 if (response.IsSuccessStatusCode)

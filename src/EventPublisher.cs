@@ -175,7 +175,7 @@ public sealed class EventPublisher : IAsyncDisposable
             request.Headers.Add("x-brilalin-timestamp", timestamp);
             request.Headers.Add("x-brilalin-event-id", queuedEvent.EventId);
             request.Headers.Add("x-brilalin-signature", "sha256=" + signature);
-            request.Headers.Add("x-brilalin-plugin-version", "0.5.1");
+            request.Headers.Add("x-brilalin-plugin-version", DradaRioPlugin.CurrentVersion);
             request.Headers.Add("x-brilalin-durable", "1");
 
             using var response = await _client.SendAsync(request, cancellationToken);
